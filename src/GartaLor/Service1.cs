@@ -22,7 +22,7 @@ namespace GartaLor
 
         private CancellationTokenSource _cts = new CancellationTokenSource();
 
-        private int minutes;
+        private int minutes = 10;
 
         private IContainer components = null;
 
@@ -43,6 +43,7 @@ namespace GartaLor
         protected override void OnStop()
         {
             LogError("BrilaTro Service - Parando o Serviço... ");
+            StopBackgroundTask();
         }
 
         //Check IP

@@ -1,0 +1,163 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using GartaLor;
+using Xunit;
+
+namespace LanvoVo.Tests
+{
+    // Needs the stand-ins started as `stubs/start teste segredo` and the names that .ci/run maps in /etc/hosts.
+    public class Service1Tests
+    {
+        const string LogFile = @"c:\brilatro\log.txt";
+        static readonly string UpdateLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/run/update.log");
+        readonly string dir = Path.Combine(Path.GetTempPath(), "brilatro-" + Guid.NewGuid().ToString("N"));
+
+        public Service1Tests()
+        {
+            Directory.CreateDirectory(dir);
+            Environment.CurrentDirectory = dir;
+        }
+
+        static void Config(string domain, string passwd = "segredo", string interval = "INTERVAL=10")
+        {
+            using (Aes aes = Aes.Create())
+            using (SHA256 sha256 = SHA256.Create())
+            {
+                aes.Key = sha256.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName.ToUpperInvariant()));
+                aes.IV = new byte[16];
+                byte[] plain = Encoding.UTF8.GetBytes(passwd);
+                string cipher = Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
+                File.WriteAllLines(@"c:\brilatro\brilatro.config", new[] { "USER=teste", "PASSWD=" + cipher, "DOMAIN=" + domain, interval });
+            }
+        }
+
+        static string Log()
+        {
+            if (!File.Exists(LogFile)) return "";
+            using (var reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
+        static int Updates(string host) => File.ReadLines(UpdateLog).Count(l => l.StartsWith(host + " ") && !l.EndsWith("badauth"));
+
+        static object Call(Service1 service, string name, params object[] args)
+        {
+            SynchronizationContext.SetSynchronizationContext(null); // async void members run on as under the service host, unawaited by xunit
+            return typeof(Service1).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
+        }
+
+        static void WaitUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+        }
+
+        [Fact]
+        public void Start_UnderServiceHost_UpdatesThenStopsOnSigterm()
+        {
+            Config("inicio" + DateTime.Now.Ticks + ".teste.com.br");
+            string exe = typeof(Service1).Assembly.Location;
+            using (Process host = Process.Start("mono-service", $"--no-daemon -d:{dir} -l:{dir}/service.lock {exe}"))
+            {
+                WaitUntil(() => Log().Contains("Código 02"));
+                Assert.Contains("IP Atual: 127.0.0.1 - Monitorando Mudança de IP", Log());
+                Assert.Contains("IP atualizado com Sucesso -IP: 127.0.0.1 - Código 02", Log());
+                Process.Start("kill", "-TERM " + host.Id).WaitForExit();
+                Assert.True(host.WaitForExit(10000));
+            }
+            Assert.Contains("Parando o Serviço", Log());
+        }
+
+        [Fact]
+        public async Task Config_IsReadDecryptedAndLowerCased()
+        {
+            var service = new Service1();
+            int before = Updates("maiusculo.teste.com.br");
+            Config("MAIUSCULO.Teste.com.br");
+            Call(service, "ReadFileSVC");
+            await (Task)Call(service, "DNSUpdateSVC");
+            Assert.Equal(before + 1, Updates("maiusculo.teste.com.br"));
+
+            Config("MAIUSCULO.Teste.com.br", "errada");
+            Call(service, "ReadFileSVC");
+            await (Task)Call(service, "DNSUpdateSVC");
+            Assert.Contains("Erro ao atualizar o DNS - Código 21", Log());
+
+            File.Delete(@"c:\brilatro\brilatro.config");
+            Call(service, "ReadFileSVC");
+            Assert.Contains("Erro ao ler arquivo de configuração - Código 99", Log());
+            Assert.Equal("", service.Decrypt("não é base64"));
+        }
+
+        [Fact]
+        public async Task PublicIP_IsReadFromCheckPage()
+        {
+            Assert.Equal("127.0.0.1", await new Service1().GetPublicIPAsync());
+        }
+
+        [Fact]
+        public void Log_AppendsDatedLines()
+        {
+            Service1.LogError("um");
+            Service1.LogError("dois");
+            Assert.Matches(@"^.+: um\n.+: dois\n$", Log());
+        }
+
+        [Fact]
+        public void Monitor_ChecksDomainAgainstPublicIP()
+        {
+            Config("host_invalido");
+            Call(new Service1(), "StartBackgroundTask");
+            WaitUntil(() => Log().Contains("Host Inválido - Código 22"));
+            Config("naoexiste.teste.com.br");
+            Call(new Service1(), "StartBackgroundTask");
+            WaitUntil(() => Log().Contains("Host Inválido - Código 21"));
+            Assert.Contains("Host Inválido - Código 22", Log());
+            Assert.Contains("Host Inválido - Código 21", Log());
+
+            int same = Updates("mesmoip.teste.com.br"), other = Updates("outroip.teste.com.br"), ddns = Updates("ddns.brilatro.com.br");
+            Config("mesmoip.teste.com.br");
+            Call(new Service1(), "StartBackgroundTask");
+            Config("ddns.brilatro.com.br");
+            Call(new Service1(), "StartBackgroundTask");
+            Config("outroip.teste.com.br");
+            Call(new Service1(), "StartBackgroundTask");
+            WaitUntil(() => Updates("outroip.teste.com.br") > other && Updates("ddns.brilatro.com.br") > ddns);
+            Thread.Sleep(500);
+            Assert.Equal(other + 1, Updates("outroip.teste.com.br"));
+            Assert.Equal(ddns + 1, Updates("ddns.brilatro.com.br"));
+            Assert.Equal(same, Updates("mesmoip.teste.com.br"));
+        }
+
+        [Fact]
+        public void Stop_EndsMonitor()
+        {
+            Config("mesmoip.teste.com.br", interval: "INTERVAL=0");
+            var service = new Service1();
+            Call(service, "OnStart", new object[] { new string[0] });
+            Thread.Sleep(1000);
+            Call(service, "OnStop");
+            Thread.Sleep(500);
+            Config("host_invalido");
+            Thread.Sleep(1000);
+            Assert.Contains("Parando o Serviço", Log());
+            Assert.DoesNotContain("Código 22", Log());
+        }
+
+        [Fact]
+        public void Monitor_WithoutInterval_WaitsAfterOneRound()
+        {
+            Config("host_invalido", interval: "");
+            Call(new Service1(), "StartBackgroundTask");
+            Thread.Sleep(2000);
+            Assert.Single(Regex.Matches(Log(), "Código 22"));
+        }
+    }
+}
