@@ -13,7 +13,7 @@ using Xunit;
 
 namespace LanvoVo.Tests
 {
-    // Needs the stand-ins started as `stubs/start teste segredo` and the names that .ci/run maps in /etc/hosts.
+    // Needs the names that .ci/run maps in /etc/hosts and fresh stand-ins, started as `stubs/start teste segredo` (the start's first update is "good").
     public class Service1Tests
     {
         const string LogFile = @"c:\brilatro\log.txt";
@@ -46,7 +46,7 @@ namespace LanvoVo.Tests
                 return reader.ReadToEnd();
         }
 
-        static int Updates(string host) => File.ReadLines(UpdateLog).Count(l => l.StartsWith(host + " ") && !l.EndsWith("badauth"));
+        static int Updates(string host) => !File.Exists(UpdateLog) ? 0 : File.ReadLines(UpdateLog).Count(l => l.StartsWith(host + " ") && !l.EndsWith("badauth"));
 
         static object Call(Service1 service, string name, params object[] args)
         {
@@ -57,18 +57,24 @@ namespace LanvoVo.Tests
         static void WaitUntil(Func<bool> done)
         {
             for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+            Assert.True(done());
+        }
+
+        static void Monitor(string domain, string interval = "INTERVAL=10")
+        {
+            Config(domain, interval: interval);
+            Call(new Service1(), "StartBackgroundTask");
         }
 
         [Fact]
         public void Start_UnderServiceHost_UpdatesThenStopsOnSigterm()
         {
-            Config("inicio" + DateTime.Now.Ticks + ".teste.com.br");
+            Config("inicio.teste.com.br");
             string exe = typeof(Service1).Assembly.Location;
             using (Process host = Process.Start("mono-service", $"--no-daemon -d:{dir} -l:{dir}/service.lock {exe}"))
             {
-                WaitUntil(() => Log().Contains("Código 02"));
+                WaitUntil(() => Log().Contains("IP atualizado com Sucesso -IP: 127.0.0.1 - Código 02"));
                 Assert.Contains("IP Atual: 127.0.0.1 - Monitorando Mudança de IP", Log());
-                Assert.Contains("IP atualizado com Sucesso -IP: 127.0.0.1 - Código 02", Log());
                 Process.Start("kill", "-TERM " + host.Id).WaitForExit();
                 Assert.True(host.WaitForExit(10000));
             }
@@ -113,26 +119,18 @@ namespace LanvoVo.Tests
         [Fact]
         public void Monitor_ChecksDomainAgainstPublicIP()
         {
-            Config("host_invalido");
-            Call(new Service1(), "StartBackgroundTask");
+            Monitor("host_invalido");
             WaitUntil(() => Log().Contains("Host Inválido - Código 22"));
-            Config("naoexiste.teste.com.br");
-            Call(new Service1(), "StartBackgroundTask");
+            Monitor("naoexiste.teste.com.br");
             WaitUntil(() => Log().Contains("Host Inválido - Código 21"));
-            Assert.Contains("Host Inválido - Código 22", Log());
-            Assert.Contains("Host Inválido - Código 21", Log());
 
-            int same = Updates("mesmoip.teste.com.br"), other = Updates("outroip.teste.com.br"), ddns = Updates("ddns.brilatro.com.br");
-            Config("mesmoip.teste.com.br");
-            Call(new Service1(), "StartBackgroundTask");
-            Config("ddns.brilatro.com.br");
-            Call(new Service1(), "StartBackgroundTask");
-            Config("outroip.teste.com.br");
-            Call(new Service1(), "StartBackgroundTask");
-            WaitUntil(() => Updates("outroip.teste.com.br") > other && Updates("ddns.brilatro.com.br") > ddns);
-            Thread.Sleep(500);
-            Assert.Equal(other + 1, Updates("outroip.teste.com.br"));
-            Assert.Equal(ddns + 1, Updates("ddns.brilatro.com.br"));
+            int ddns = Updates("ddns.brilatro.com.br"), same = Updates("mesmoip.teste.com.br"), other = Updates("outroip.teste.com.br");
+            Monitor("ddns.brilatro.com.br");
+            WaitUntil(() => Updates("ddns.brilatro.com.br") == ddns + 1);
+            Thread.Sleep(500); // its log line lands before the next monitor logs
+            Monitor("mesmoip.teste.com.br");
+            Monitor("outroip.teste.com.br");
+            WaitUntil(() => Updates("outroip.teste.com.br") == other + 1);
             Assert.Equal(same, Updates("mesmoip.teste.com.br"));
         }
 
@@ -145,7 +143,7 @@ namespace LanvoVo.Tests
             Thread.Sleep(1000);
             Call(service, "OnStop");
             Thread.Sleep(500);
-            Config("host_invalido");
+            Config("host_invalido"); // a further round would log "Código 22"
             Thread.Sleep(1000);
             Assert.Contains("Parando o Serviço", Log());
             Assert.DoesNotContain("Código 22", Log());
@@ -154,8 +152,7 @@ namespace LanvoVo.Tests
         [Fact]
         public void Monitor_WithoutInterval_WaitsAfterOneRound()
         {
-            Config("host_invalido", interval: "");
-            Call(new Service1(), "StartBackgroundTask");
+            Monitor("host_invalido", "");
             Thread.Sleep(2000);
             Assert.Single(Regex.Matches(Log(), "Código 22"));
         }
