@@ -71,13 +71,17 @@ namespace LanvoVo.Tests
         {
             Config("inicio.teste.com.br");
             string exe = typeof(Service1).Assembly.Location;
-            using (Process host = Process.Start("mono-service", $"--no-daemon -d:{dir} -l:{dir}/service.lock {exe}"))
+            Process host = Process.Start("mono-service", $"--no-daemon -d:{dir} -l:{dir}/service.lock {exe}");
+            try
             {
                 WaitUntil(() => Log().Contains("IP atualizado com Sucesso -IP: 127.0.0.1 - Código 02"));
                 Assert.Contains("IP Atual: 127.0.0.1 - Monitorando Mudança de IP", Log());
-                Process.Start("kill", "-TERM " + host.Id).WaitForExit();
-                Assert.True(host.WaitForExit(10000));
             }
+            finally
+            {
+                Process.Start("kill", "-TERM " + host.Id).WaitForExit();
+            }
+            Assert.True(host.WaitForExit(10000));
             Assert.Contains("Parando o Serviço", Log());
         }
 
