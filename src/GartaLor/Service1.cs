@@ -73,6 +73,9 @@ namespace GartaLor
             string Data = DateTime.Today.ToString("dd-MM-yyyy");
             string Horario = DateTime.Now.ToString("dd/MM/yy HH:mm");
 
+            if (!IPAddress.TryParse(IPAtual, out _))
+                return;
+
             string msg = "Atualizado pelo cliente remoto - " + Username + " - em " + Horario;
             string url = "https://update.brilatro.com.br/nic/update?hostname=" + Domain + "&myip=" + IPAtual + "&comment=" + msg;
 
@@ -133,7 +136,7 @@ namespace GartaLor
                     {
                         string intervaloStr = line.Substring("INTERVAL=".Length);
 
-                        if (string.IsNullOrEmpty(intervaloStr) || !int.TryParse(intervaloStr, out minutes))
+                        if (string.IsNullOrEmpty(intervaloStr) || !int.TryParse(intervaloStr, out minutes) || minutes <= 0)
                         {
                             minutes = 10;
                         }
@@ -215,7 +218,7 @@ namespace GartaLor
                             IPAddress[] myipaddress = Dns.GetHostAddresses(Domain);
                             string ipString = string.Join(", ", myipaddress.Select(ip => ip.ToString()));
 
-                            if (ipString != IPAtual)
+                            if (!ipString.Split(new[] { ", " }, StringSplitOptions.None).Contains(IPAtual))
                             {
                                 DNSUpdateSVC();
                             }

@@ -89,6 +89,7 @@ namespace LanvoVo.Tests
         public async Task Config_IsReadDecryptedAndLowerCased()
         {
             var service = new Service1();
+            typeof(Service1).GetField("IPAtual", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(service, "127.0.0.1");
             int before = Updates("maiusculo.teste.com.br");
             Config("MAIUSCULO.Teste.com.br");
             Call(service, "ReadFileSVC");
@@ -141,24 +142,24 @@ namespace LanvoVo.Tests
         [Fact]
         public void Stop_EndsMonitor()
         {
-            Config("mesmoip.teste.com.br", interval: "INTERVAL=0");
+            Config("host_invalido", interval: "INTERVAL=1"); // each round logs "Código 22"
             var service = new Service1();
             Call(service, "OnStart", new object[] { new string[0] });
-            Thread.Sleep(1000);
+            WaitUntil(() => Log().Contains("Código 22"));
             Call(service, "OnStop");
-            Thread.Sleep(500);
-            Config("host_invalido"); // a further round would log "Código 22"
-            Thread.Sleep(1000);
+            Thread.Sleep(65000); // past the monitor's wait
             Assert.Contains("Parando o Serviço", Log());
-            Assert.DoesNotContain("Código 22", Log());
+            Assert.Single(Regex.Matches(Log(), "Código 22"));
         }
 
         [Fact]
-        public void Monitor_WithoutInterval_WaitsAfterOneRound()
+        public void Monitor_WithoutOrWithZeroInterval_WaitsAfterOneRound()
         {
             Monitor("host_invalido", "");
+            WaitUntil(() => Log().Contains("Código 22"));
+            Monitor("host_invalido", "INTERVAL=0");
             Thread.Sleep(2000);
-            Assert.Single(Regex.Matches(Log(), "Código 22"));
+            Assert.Equal(2, Regex.Matches(Log(), "Código 22").Count);
         }
     }
 }
