@@ -216,9 +216,9 @@ namespace GartaLor
                         try 
                         {
                             IPAddress[] myipaddress = Dns.GetHostAddresses(Domain);
-                            string ipString = string.Join(", ", myipaddress.Select(ip => ip.ToString()));
+                            string[] ipString = myipaddress.Select(ip => ip.ToString()).ToArray();
 
-                            if (!ipString.Split(new[] { ", " }, StringSplitOptions.None).Contains(IPAtual))
+                            if (!ipString.Contains(IPAtual))
                             {
                                 DNSUpdateSVC();
                             }
