@@ -70,7 +70,6 @@ namespace GartaLor
 
         private async Task DNSUpdateSVC()
         {
-            string Data = DateTime.Today.ToString("dd-MM-yyyy");
             string Horario = DateTime.Now.ToString("dd/MM/yy HH:mm");
 
             if (!IPAddress.TryParse(IPAtual, out _))
