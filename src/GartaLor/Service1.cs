@@ -57,8 +57,7 @@ namespace GartaLor
                     string html = await client.GetStringAsync(url);
                     string textoDaPagina = Regex.Replace(html, "<.*?>", string.Empty).Trim();
                     string[] meuip = textoDaPagina.Split(':');
-                    string ip = (meuip.Length > 1) ? meuip[1].Trim() : "IP não encontrado - Código 36";
-                    return ip;
+                    return (meuip.Length > 1) ? meuip[1].Trim() : "IP não encontrado - Código 36";
                 }
             }
             catch (Exception ex)
@@ -205,10 +204,8 @@ namespace GartaLor
                 else
                 {
                     ServicePointManager.DnsRefreshTimeout = 0;
-                    bool isValidDomain = false;
-                   
                     Regex domainRegex = new Regex(@"^([a-z0-9-]+\.)+[a-z]{2,}$", RegexOptions.IgnoreCase);
-                    isValidDomain = domainRegex.IsMatch(Domain);
+                    bool isValidDomain = domainRegex.IsMatch(Domain);
 
                     if (isValidDomain)
                     {
@@ -263,8 +260,7 @@ namespace GartaLor
             using (SHA256 sha256 = SHA256.Create())
             {
                 string machineName = Environment.MachineName.ToUpperInvariant();
-                byte[] keyBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(machineName));
-                return keyBytes;
+                return sha256.ComputeHash(Encoding.UTF8.GetBytes(machineName));
             }
         }
 
