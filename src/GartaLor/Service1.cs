@@ -211,10 +211,10 @@ namespace GartaLor
                     {
                         try 
                         {
-                            IPAddress[] myipaddress = Dns.GetHostAddresses(Domain);
-                            string[] ipString = myipaddress.Select(ip => ip.ToString()).ToArray();
+                            IPAddress[] domainAddresses = Dns.GetHostAddresses(Domain);
+                            string[] domainIPs = domainAddresses.Select(ip => ip.ToString()).ToArray();
 
-                            if (!ipString.Contains(IPAtual))
+                            if (!domainIPs.Contains(IPAtual))
                             {
                                 DNSUpdateSVC();
                             }
