@@ -69,10 +69,10 @@ namespace GartaLor
 
         private async Task DNSUpdateSVC()
         {
-            string Horario = DateTime.Now.ToString("dd/MM/yy HH:mm");
-
             if (!IPAddress.TryParse(IPAtual, out _))
                 return;
+
+            string Horario = DateTime.Now.ToString("dd/MM/yy HH:mm");
 
             string msg = "Atualizado pelo cliente remoto - " + Username + " - em " + Horario;
             string url = "https://update.brilatro.com.br/nic/update?hostname=" + Domain + "&myip=" + IPAtual + "&comment=" + msg;
